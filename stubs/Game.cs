@@ -129,6 +129,7 @@ public class StartOfRound : MonoBehaviour
         });
         Messages.RegisterNamedMessageHandler("Dead", (id, r) =>
         {
+            Console.WriteLine($"[mort] {allPlayerScripts[id].playerUsername}");
             allPlayerScripts[id].isPlayerDead = true;
             SendRoster();
         });
@@ -139,6 +140,7 @@ public class StartOfRound : MonoBehaviour
                 r.ReadValueSafe(out int controlled);
                 r.ReadValueSafe(out int dead);
                 r.ReadValueSafe(out p.playerUsername);
+                if (dead == 1 && !p.isPlayerDead) Console.WriteLine($"[mort] {p.playerUsername}");
                 p.isPlayerControlled = controlled == 1;
                 p.isPlayerDead = dead == 1;
             }
@@ -241,7 +243,7 @@ namespace GameNetcodeStuff
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody, CauseOfDeath causeOfDeath, int deathAnimation, Vector3 positionOffset, bool fromServer)
         {
             isPlayerDead = true;
-            Console.WriteLine($"[mort] {playerUsername} est mort ({causeOfDeath})");
+            Console.WriteLine($"[mort] {playerUsername}");
             if (NetworkManager.Singleton.IsServer)
                 StartOfRound.Instance.SendRoster();
             else

@@ -71,7 +71,7 @@ public static class World
     {
         Engine.Frame();
         string now = string.Join(" | ", GUI.texts).Replace('\n', ' ');
-        if (now != shown && now.Length > 0) Console.WriteLine("[ecran] " + now);
+        if (now != shown) Console.WriteLine("[ecran] " + (now.Length > 0 ? now : "(vide)"));
         shown = now;
     }
 
