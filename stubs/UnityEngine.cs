@@ -41,7 +41,7 @@ namespace UnityEngine
             Component.all.OfType<T>().Where(c => c && (c as Component).gameObject.activeInHierarchy).ToArray();
 
         /// Copie profonde de la hierarchie et de ses composants ; les champs qui pointent dans la copie sont
-        /// redirigés vers les copies.
+        /// rediriges vers les copies.
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent)
         {
             var map = new Dictionary<Object, Object>();
