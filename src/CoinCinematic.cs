@@ -198,7 +198,7 @@ public class CoinCinematic : MonoBehaviour
         bool lookWas = local.disableLookInput;
         bool moveWas = local.disableMoveInput;
         GrabbableObject held = holder.currentlyHeldObjectServer;
-        Renderer[] heldRenderers = held != null ? held.GetComponentsInChildren<Renderer>() : new Renderer[0];
+        Renderer[] heldRenderers = held != null ? held.GetComponentsInChildren<Renderer>().Where(rd => rd.enabled).ToArray() : new Renderer[0];
         // Left null until ShowFullBody returns, so finally only restores what was changed.
         System.Action restoreHolder = null, restoreTarget = null;
 
@@ -215,8 +215,8 @@ public class CoinCinematic : MonoBehaviour
             restoreHolder = ShowFullBody(holder);
             if (target != holder)
                 restoreTarget = ShowFullBody(target);
-            // Hidden for the whole cinematic. Finally re-enables them, skipping any destroyed
-            // meanwhile.
+            // Hidden for the whole cinematic. Finally re-enables them (only those that were shown),
+            // skipping any destroyed meanwhile.
             foreach (Renderer rd in heldRenderers)
                 rd.enabled = false;
 
@@ -359,10 +359,11 @@ public class CoinCinematic : MonoBehaviour
             if (fist != null) fist.gameObject.SetActive(false);
             cam.fieldOfView = camWasFov;
             // The camera is handed back and repositioned only if it is still the active one; if
-            // another camera took over during the cinematic, that choice is kept.
+            // another camera took over during the cinematic, that choice is kept. A dead player
+            // keeps spectating.
             if (StartOfRound.Instance.activeCamera == cam)
             {
-                StartOfRound.Instance.SwitchCamera(local.gameplayCamera);
+                StartOfRound.Instance.SwitchCamera(local.isPlayerDead ? cam : local.gameplayCamera);
                 cam.transform.SetPositionAndRotation(camWasPos, camWasRot);
             }
             // Every client plays the cinematic, but only the target's own client kills its player,

@@ -239,10 +239,11 @@ namespace GameNetcodeStuff
             Console.WriteLine($"[objet] {playerUsername} tient {item.itemProperties.itemName} (emplacement {slot + 1})");
         }
 
-        /// Marque le joueur mort et le fait savoir a tous les processus.
+        /// Marque le joueur mort, passe a la camera de spectateur et le fait savoir a tous les processus.
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody, CauseOfDeath causeOfDeath, int deathAnimation, Vector3 positionOffset, bool fromServer)
         {
             isPlayerDead = true;
+            StartOfRound.Instance.SwitchCamera(StartOfRound.Instance.spectateCamera);
             Console.WriteLine($"[mort] {playerUsername}");
             if (NetworkManager.Singleton.IsServer)
                 StartOfRound.Instance.SendRoster();

@@ -103,6 +103,22 @@ public class PluginTests
         Assert.False(Me.disableLookInput || Me.disableMoveInput || Me.isPlayerDead);
         Assert.Equal(ShadowCastingMode.ShadowsOnly, Me.thisPlayerModel.shadowCastingMode);
         Assert.True(Me.thisPlayerModelArms.enabled);
+
+        // mort pendant que la cible choisit, l'hote voit la scene et reste sur la camera de spectateur
+        var other = round.allPlayerScripts[1];
+        other.isPlayerControlled = true;
+        Me.KillPlayer(default, true, CauseOfDeath.Unknown, 0, default, false);
+        try
+        {
+            CoinCinematic.Instance.Play(0, 1, 1, 1);
+            Here.Run(null, 600);
+            Assert.Same(round.spectateCamera, round.activeCamera);
+        }
+        finally
+        {
+            other.isPlayerControlled = Me.isPlayerDead = false;
+            round.SwitchCamera(Me.gameplayCamera);
+        }
     }
 
     [Fact]
