@@ -19,17 +19,17 @@ public static class CoinNet
 {
     private const string PromptMsg = "COD_Prompt";
     private const string ChoiceMsg = "COD_Choice";
-    private const string ShotMsg = "COD_Cinematic";
+    private const string CinematicMsg = "COD_Cinematic";
 
     public static void RegisterHandlers()
     {
         var cm = NetworkManager.Singleton.CustomMessagingManager;
         cm.UnregisterNamedMessageHandler(PromptMsg);
         cm.UnregisterNamedMessageHandler(ChoiceMsg);
-        cm.UnregisterNamedMessageHandler(ShotMsg);
+        cm.UnregisterNamedMessageHandler(CinematicMsg);
         cm.RegisterNamedMessageHandler(PromptMsg, OnPrompt);
         cm.RegisterNamedMessageHandler(ChoiceMsg, OnChoice);
-        cm.RegisterNamedMessageHandler(ShotMsg, OnCinematic);
+        cm.RegisterNamedMessageHandler(CinematicMsg, OnCinematic);
         CoinPlugin.mls.LogInfo("Handlers reseau enregistres.");
     }
 
@@ -64,7 +64,7 @@ public static class CoinNet
         w.WriteValueSafe(holderId);
         w.WriteValueSafe(side);
         w.WriteValueSafe(choice);
-        NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(ShotMsg, targetId, w);
+        NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(CinematicMsg, targetId, w);
     }
 
     private static void OnPrompt(ulong sender, FastBufferReader reader)
