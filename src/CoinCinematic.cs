@@ -104,8 +104,7 @@ public class CoinCinematic : MonoBehaviour
             // switching the mode to On is what makes the body appear.
             rd.shadowCastingMode = ShadowCastingMode.On;
 
-            GameObject obj = rd.gameObject;
-            obj.layer = showLayer;
+            rd.gameObject.layer = showLayer;
 
             if (rd is SkinnedMeshRenderer sm)
                 sm.updateWhenOffscreen = true; // skinned body still posed while the spectate camera tracks someone else
@@ -416,10 +415,10 @@ public class CoinCinematic : MonoBehaviour
             while (root.parent != null && root.parent != p.transform) root = root.parent;
 
             // True when this root holds the vanilla body model.
-            bool mapped = p.thisPlayerModel != null && p.thisPlayerModel.transform.IsChildOf(root);
-            if (root.parent == p.transform && !mapped)
+            bool holdsBody = p.thisPlayerModel != null && p.thisPlayerModel.transform.IsChildOf(root);
+            if (root.parent == p.transform && !holdsBody)
                 Collect(root, p.transform);
-            else if (mapped && p.thisPlayerModel != null && rd.transform.parent == p.thisPlayerModel.transform.parent)
+            else if (holdsBody && p.thisPlayerModel != null && rd.transform.parent == p.thisPlayerModel.transform.parent)
                 vanilla.Add(rd);
             else if (show.Add(rd))
                 Activate(rd.transform, p.transform);
@@ -434,9 +433,9 @@ public class CoinCinematic : MonoBehaviour
 
             // Whatever looks like a helmet, by its name or its materials' names, is hidden too; held items
             // are left alone.
-            var all2 = new HashSet<Renderer>(all);
-            foreach (Renderer rd in show) all2.Add(rd);
-            foreach (Renderer rd in all2)
+            var candidates = new HashSet<Renderer>(all);
+            foreach (Renderer rd in show) candidates.Add(rd);
+            foreach (Renderer rd in candidates)
             {
                 if (rd == null || !(rd is SkinnedMeshRenderer || rd is MeshRenderer)) continue;
                 if (vanilla.Contains(rd) || view.Contains(rd) || hide.Contains(rd)) continue;
@@ -475,10 +474,10 @@ public class CoinCinematic : MonoBehaviour
         foreach (string tok in (CoinPlugin.HideMaterials.Value ?? "").ToLowerInvariant().Split(',', ';'))
             if (tok.Trim().Length > 0) tokens.Add(tok.Trim());
 
-        foreach (Renderer model_ in show)
+        foreach (Renderer rd in show)
         {
             // The original array is kept for the restore; only the clone is edited.
-            Material[] mats = model_.sharedMaterials;
+            Material[] mats = rd.sharedMaterials;
             Material[] swapped = (Material[])mats.Clone();
             bool changed = false;
 
@@ -489,18 +488,17 @@ public class CoinCinematic : MonoBehaviour
 
                 string nm = swapped[i].name.ToLowerInvariant();
 
-                bool soften = false;
-                foreach (string t in tokens) if (nm.Contains(t)) { soften = true; break; }
+                bool hidden = false;
+                foreach (string t in tokens) if (nm.Contains(t)) { hidden = true; break; }
 
-                if (soften) { swapped[i] = InvisibleMaterial(); changed = true; }
+                if (hidden) { swapped[i] = InvisibleMaterial(); changed = true; }
             }
             if (changed)
             {
-                model_.sharedMaterials = swapped;
-                Renderer r2 = model_;
+                rd.sharedMaterials = swapped;
                 restores.Add(() =>
                 {
-                    if (r2 != null) r2.sharedMaterials = mats;
+                    if (rd != null) rd.sharedMaterials = mats;
                 });
             }
         }
@@ -528,7 +526,7 @@ public class CoinCinematic : MonoBehaviour
         // automatic selection.
         foreach (LODGroup lod in lods) lod.ForceLOD(0);
 
-        Action show_ = () =>
+        return () =>
         {
             foreach (SavedRenderer s in saved)
             {
@@ -544,7 +542,6 @@ public class CoinCinematic : MonoBehaviour
             foreach (Action a in restores) a();
             foreach (LODGroup lod in lods) if (lod != null) lod.ForceLOD(-1);
         };
-        return show_;
 
         void Activate(Transform t, Transform stop)
         {
@@ -585,10 +582,10 @@ public class CoinCinematic : MonoBehaviour
         {
             if (m == null) continue;
 
-            bool part = false;
+            bool isReplacement = false;
             for (Type t = m.GetType(); t != null; t = t.BaseType)
-                if (t.Name.Contains("Replacement")) { part = true; break; }
-            if (!part) continue;
+                if (t.Name.Contains("Replacement")) { isReplacement = true; break; }
+            if (!isReplacement) continue;
 
             // Base types are walked because a lookup on the component's own type does not return
             // private fields declared on a base.
@@ -613,10 +610,8 @@ public class CoinCinematic : MonoBehaviour
         // Created once per process and shared by every swapped slot.
         if (invisible != null) return invisible;
 
-        Shader shader = Shader.Find("HDRP/Lit");
-        Material m = new Material(shader);
-        m.name = "CoinOfDeath_Invisible";
-        invisible = m;
+        invisible = new Material(Shader.Find("HDRP/Lit"));
+        invisible.name = "CoinOfDeath_Invisible";
 
         invisible.SetFloat("_SurfaceType", 1f);
         invisible.SetFloat("_BlendMode", 0f);
