@@ -47,7 +47,7 @@ public static class CoinItem
             .SetValue(net, hash);
 
         var grab = go.AddComponent<PhysicsProp>();
-        ((GrabbableObject)grab).itemProperties = Data;
+        grab.itemProperties = Data;
         grab.grabbable = true;
         grab.mainObjectRenderer = model.GetComponentInChildren<MeshRenderer>();
         go.AddComponent<CoinBehavior>();
